@@ -176,7 +176,7 @@ namespace SimulatedView.Tests
             WaitFor(full, WaitFor(full, WaitFor(full, back)));
             lock (reports)
             {
-                Assert.False(reports.Skip(back).Any(status("0")));
+                Assert.DoesNotContain(reports.Skip(back), r => status("0")(r));
             }
         }
     }
