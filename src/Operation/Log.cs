@@ -13,6 +13,7 @@ namespace Operation
         public enum LogType { Standard, High }
 
         private static readonly Log ins = new Log();
+        private static readonly string root = Path.Combine(Path.GetDirectoryName(typeof(Log).Assembly.Location), "Log");
         private readonly object lockLog = new object();
 
         public static Log GetIns()
@@ -35,12 +36,13 @@ namespace Operation
 
         private void Write(string kind, LogType logType, string folder, string name, string text)
         {
-            string dir = Path.Combine(Path.GetDirectoryName(typeof(Log).Assembly.Location), "Log", folder ?? "", name ?? "");
+            string dir = Path.Combine(root, folder ?? "", name ?? "");
+            DateTime now = DateTime.Now;
             lock (lockLog)
             {
                 Directory.CreateDirectory(dir);
-                File.AppendAllText(Path.Combine(dir, string.Format("{0}_{1:yyyyMMdd}.txt", kind, DateTime.Now)),
-                    string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2}{3}", DateTime.Now, logType, text, Environment.NewLine));
+                File.AppendAllText(Path.Combine(dir, string.Format("{0}_{1:yyyyMMdd}.txt", kind, now)),
+                    string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2}{3}", now, logType, text, Environment.NewLine));
             }
         }
     }
