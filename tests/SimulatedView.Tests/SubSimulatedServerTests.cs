@@ -29,6 +29,9 @@ namespace SimulatedView.Tests
             ThreadPool.SetMinThreads(64, 64);
         }
 
+        /// <summary>A read pass's report, which carries every point, not a status point's edge alone.</summary>
+        private static readonly Func<Report, bool> FullRead = r => r.Read && r.Items.Count > 1;
+
         private readonly List<Report> reports = new List<Report>();
         private readonly SubSimulatedServer server = new SubSimulatedServer();
 
@@ -104,7 +107,7 @@ namespace SimulatedView.Tests
 
             Assert.Equal(0, Connect(Device("Connected", new List<Item> { Point("A", "A"), Point("B", "B", 0) }, null)));
 
-            Report read = reports[WaitFor(r => r.Read && r.Items.Count > 1)];
+            Report read = reports[WaitFor(FullRead)];
             Assert.Equal(new[] { ("A", "0"), ("B", "0") }, read.Items.Select(i => (i.Path, i.Value)).OrderBy(i => i.Path));
             string log = string.Concat(Directory.GetFiles(itemsLog).Select(File.ReadAllText));
             Assert.Contains("Path:A,Name:A", log);
@@ -125,7 +128,7 @@ namespace SimulatedView.Tests
             server.WriteRun("Writes", Values(("Bool", "5"), ("Text", "AB"), ("Count", 300), ("Short", (short)-1), ("Double", 1.5)));
             int written = WaitFor(r => !r.Read);
             Assert.Equal(new[] { "Bool", "Count", "Count", "Short", "Text" }, reports[written].Items.Select(i => i.Path).OrderBy(p => p));
-            Report read = reports[WaitFor(r => r.Read && r.Items.Count > 1, written)];
+            Report read = reports[WaitFor(FullRead, written)];
             Assert.Equal("1", read.Value("Bool"));
             Assert.Equal(new[] { "0", "4142" }, new[] { read.Value("Text.0"), read.Value("Text.1") }.OrderBy(v => v));
             Assert.Equal(new[] { "0000", "012C" }, new[] { read.Value("Count.0"), read.Value("Count.1") }.OrderBy(v => v));
@@ -134,7 +137,7 @@ namespace SimulatedView.Tests
 
             server.WriteRun("Writes", Values(("Bool", "False")));
             written = WaitFor(r => !r.Read, written);
-            Assert.Equal("0", reports[WaitFor(r => r.Read && r.Items.Count > 1, written)].Value("Bool"));
+            Assert.Equal("0", reports[WaitFor(FullRead, written)].Value("Bool"));
         }
 
         [Fact]
@@ -172,8 +175,7 @@ namespace SimulatedView.Tests
             int back = WaitFor(status("1"), WaitFor(status("0"), WaitFor(status("1"))));
 
             // Cycles that get their reply keep it at 1.
-            Func<Report, bool> full = r => r.Items.Count > 1;
-            WaitFor(full, WaitFor(full, WaitFor(full, back)));
+            WaitFor(FullRead, WaitFor(FullRead, WaitFor(FullRead, back)));
             lock (reports)
             {
                 Assert.DoesNotContain(reports.Skip(back), r => status("0")(r));
