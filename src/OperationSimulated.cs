@@ -161,7 +161,7 @@ namespace SimulatedView
                     else
                     {
                         ArrayList li_info = new ArrayList();
-                        li_info.Add(string.Format("ServerItems Length:{0}", ServerItems.Count));
+                        li_info.Add(string.Format("ServerItems Length:{0}", ServerItems == null ? 0 : ServerItems.Count));
                         Log.GetIns().WriteReadmeLog(li_info, Log.LogType.High, "Items", this.ServerItem.Name);
                     }
                 }
@@ -297,7 +297,7 @@ namespace SimulatedView
             try
             {
                 Log.GetIns().WriteErrorLog(new Exception() { Source = "返回超时" }, Log.LogType.High, "", this.ServerItem.Name);
-                List<SubItem> li_lrv = new List<SubItem>();
+                List<SubItem> li_lrv;
                 foreach (var item in ServerItems)
                 {
                     item.OperationFlag = 0;
@@ -308,8 +308,7 @@ namespace SimulatedView
                         {
                             item.Value = 0;
                             item.ReadValue = 0;
-                            // li_lrv is shared across the loop, so each callback also repeats the
-                            // status points already added.
+                            li_lrv = new List<SubItem>();
                             li_lrv.Add(new SubItem() { Path = item.Path, ReadValue = 0, Value = 0 });
                             if (this.OperationComplete != null)
                             {
