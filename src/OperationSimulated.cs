@@ -195,10 +195,9 @@ namespace SimulatedView
                     if (this.isReadOrWrite)//读取
                     {
                         List<SubItem> li_r = new List<SubItem>();
-                        foreach (var item in ServerItems)
+                        foreach (SubItem tmpItem in ServerItems)
                         {
-                            SubItem tmpItem = item;
-                            SubItem subItem = new SubItem(); ;
+                            SubItem subItem = new SubItem();
                             subItem.Path = tmpItem.Path;
                             subItem.Name = tmpItem.Name;
                             // Unset values are reported as "0" rather than null.
@@ -235,16 +234,15 @@ namespace SimulatedView
                         lock (this.lockOperation)
                         {
                             List<SubItem> li_w = new List<SubItem>();
-                            foreach (var item in ServerItems)
+                            foreach (SubItem tmpItem in ServerItems)
                             {
-                                SubItem tmpItem = item;
                                 if (tmpItem.WriteFlag)
                                 {
                                     tmpItem.WriteFlag = false;
                                     // The queued value becomes the live value and is reported on
                                     // the next read pass.
                                     tmpItem.Value = tmpItem.WriteValue;
-                                    SubItem subItem = new SubItem(); ;
+                                    SubItem subItem = new SubItem();
                                     subItem.Path = tmpItem.Path;
                                     subItem.Name = tmpItem.Name;
                                     li_w.Add(subItem);
@@ -427,7 +425,7 @@ namespace SimulatedView
                                         // Integers count as true when non-zero, otherwise
                                         // "true"/"false" is parsed; anything else gives 0.
                                         // Example: "5" gives 1, "False" gives 0.
-                                        cItem.WriteValue = isInt ? Convert.ToBoolean(p_int32) ? 1 : 0 : Convert.ToBoolean(p_bool) ? 1 : 0;
+                                        cItem.WriteValue = isInt ? Convert.ToBoolean(p_int32) ? 1 : 0 : p_bool ? 1 : 0;
                                         cItem.WriteFlag = true;
 
                                     }
@@ -444,7 +442,7 @@ namespace SimulatedView
                                                         // the Path in ascending PathSort. Example: "AB"
                                                         // gives "4142", one word.
                                                         string str = (item.Value ?? "0").ToString();
-                                                        byte[] tmpByte = new ASCIIEncoding().GetBytes(str); ;
+                                                        byte[] tmpByte = new ASCIIEncoding().GetBytes(str);
                                                         StringBuilder sb = new StringBuilder();
                                                         for (int i = 0; i < tmpByte.Length; i++)
                                                         {
