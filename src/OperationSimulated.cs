@@ -338,9 +338,9 @@ namespace SimulatedView
         {
             try
             {
-                IEnumerable<SubItem> myOEM = from Item in ServerItems where Item.SystemFlag select Item;
+                IEnumerable<SubItem> statusItems = from sItem in ServerItems where sItem.SystemFlag select sItem;
                 List<SubItem> li_lrv;
-                foreach (SubItem item in myOEM)
+                foreach (SubItem item in statusItems)
                 {
                     if (item.Value == null || item.Value.ToString() == "0")
                     {
@@ -450,7 +450,7 @@ namespace SimulatedView
                                                         }
                                                         // The pattern is \w{4}; an odd byte count leaves 2
                                                         // trailing digits that form no word and are dropped.
-                                                        Match[] match = (from Match tmpMath in Regex.Matches(sb.ToString(), string.Format(@"\w{1}{0}{2}", 4, "{", "}")) select tmpMath).ToArray();
+                                                        Match[] match = (from Match tmpMatch in Regex.Matches(sb.ToString(), string.Format(@"\w{1}{0}{2}", 4, "{", "}")) select tmpMatch).ToArray();
                                                         List<SubItem> p_subitem = (from SubItem sItem in ServerItems where (sItem.Path == item.Path) orderby sItem.PathSort select sItem).ToList();
                                                         if (p_subitem != null)
                                                         {
@@ -477,7 +477,7 @@ namespace SimulatedView
                                                         // PathSort, so the high word goes to the highest
                                                         // PathSort. Unparsable text gives all zeros.
                                                         string p_val = int.TryParse(strp, out p_int32) ? p_int32.ToString("X8") : "00000000";
-                                                        Match[] match = (from Match tmpMath in Regex.Matches(p_val, string.Format(@"\w{1}{0}{2}", 4, "{", "}")) select tmpMath).ToArray();
+                                                        Match[] match = (from Match tmpMatch in Regex.Matches(p_val, string.Format(@"\w{1}{0}{2}", 4, "{", "}")) select tmpMatch).ToArray();
                                                         List<SubItem> p_subitem = (from SubItem sItem in ServerItems where (sItem.Path == item.Path) orderby sItem.PathSort descending select sItem).ToList();
                                                         if (p_subitem != null)
                                                         {
@@ -496,11 +496,11 @@ namespace SimulatedView
                                                     {
                                                         short p_int16;
                                                         string strp = (item.Value == null ? "0" : item.Value.ToString());
-                                                        bool p_bool = short.TryParse(strp, out p_int16);
+                                                        bool isInt16 = short.TryParse(strp, out p_int16);
                                                         // A single 4-digit hex word. Example: -1 gives
                                                         // "FFFF"; out-of-range or unparsable values give
                                                         // "0000".
-                                                        cItem.WriteValue = p_bool ? p_int16.ToString("X4") : "0000";
+                                                        cItem.WriteValue = isInt16 ? p_int16.ToString("X4") : "0000";
                                                         cItem.WriteFlag = true;
                                                     }
                                                     break;

@@ -47,7 +47,7 @@ namespace SimulatedView
             {
                 // Devices are matched by name; with duplicate names only the first receives the
                 // call, and an unknown name is ignored.
-                OperationSimulated of = this.ListOfs.Where(id => id.DeviceName == DeviceName).FirstOrDefault();
+                OperationSimulated of = this.ListOfs.Where(operation => operation.DeviceName == DeviceName).FirstOrDefault();
                 if (of != null)
                 {
                     of.ReadRun(ItemValues);
@@ -62,7 +62,7 @@ namespace SimulatedView
         {
             try
             {
-                OperationSimulated of = this.ListOfs.Where(id => id.DeviceName == DeviceName).FirstOrDefault();
+                OperationSimulated of = this.ListOfs.Where(operation => operation.DeviceName == DeviceName).FirstOrDefault();
                 if (of != null)
                 {
                     of.WriteRun(ItemValues);
